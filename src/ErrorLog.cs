@@ -1,0 +1,82 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Web;
+
+namespace SafetokenEnrolmentAPI
+{
+    class ErrorLog
+    {
+        public ErrorLog(Exception ex)
+        {
+            #region Activity Log
+            string sPathName = ConfigurationManager.AppSettings["ErrorLogPath"];
+            if (!Directory.Exists(sPathName))
+            {
+                Directory.CreateDirectory(sPathName);
+            }
+            String x = ex.ToString();
+            DateTime dt = DateTime.Now;
+            string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
+            sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
+            if (!File.Exists(sPathName))
+            {
+                using (StreamWriter sw = File.CreateText(sPathName))
+                {
+                    sw.WriteLine(dt.ToString() + " : " + x);
+                    sw.WriteLine(" ");
+                    sw.Close();
+                    sw.Dispose();
+                }
+            }
+            else
+            {
+                using (StreamWriter sw = File.AppendText(sPathName))
+                {
+                    sw.WriteLine(dt.ToString() + " : " + x);
+                    sw.WriteLine(" ");
+                    sw.Close();
+                    sw.Dispose();
+                }
+            }
+            #endregion
+            Console.WriteLine(ex.ToString());
+        }
+
+        public ErrorLog(string ex)
+        {
+            #region Activity Log
+            string sPathName = ConfigurationManager.AppSettings["ErrorLogPath"];
+            if (!Directory.Exists(sPathName))
+            {
+                Directory.CreateDirectory(sPathName);
+            }
+            String x = ex;
+            DateTime dt = DateTime.Now;
+            string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
+            sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
+            if (!File.Exists(sPathName))
+            {
+                using (StreamWriter sw = File.CreateText(sPathName))
+                {
+                    sw.WriteLine(dt.ToString() + " : " + x);
+                    sw.WriteLine(" ");
+                    sw.Close();
+                    sw.Dispose();
+                }
+            }
+            else
+            {
+                using (StreamWriter sw = File.AppendText(sPathName))
+                {
+                    sw.WriteLine(dt.ToString() + " : " + x);
+                    sw.WriteLine(" ");
+                    sw.Close();
+                    sw.Dispose();
+                }
+            }
+            #endregion
+            Console.WriteLine(ex);
+        }
+    }
+}
