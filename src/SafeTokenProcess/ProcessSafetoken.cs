@@ -142,9 +142,9 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             MemoryStream ms = new MemoryStream(); 
             try
             {
-                string key = "YOUR_3DES_KEY_AS_BINARY_DIGITS";
+                string key = ConfigurationManager.AppSettings["3DESKey"];
                 key = BinaryToString(key);
-                string IV = "YOUR_3DES_IV_AS_BINARY_DIGITS";
+                string IV = ConfigurationManager.AppSettings["3DESIV"];
                 IV = BinaryToString(IV);
                 byte[] keyArray = Encoding.GetEncoding("utf-8").GetBytes(key);
                 byte[] IVArray = Encoding.GetEncoding("utf-8").GetBytes(IV);
@@ -169,9 +169,9 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             string decryptedString = String.Empty;
             try
             {
-                string key = "YOUR_3DES_KEY_AS_BINARY_DIGITS";
+                string key = ConfigurationManager.AppSettings["3DESKey"];
                 key = BinaryToString(key);
-                string IV = "YOUR_3DES_IV_AS_BINARY_DIGITS";
+                string IV = ConfigurationManager.AppSettings["3DESIV"];
                 IV = BinaryToString(IV);
                 byte[] keyArray = Encoding.GetEncoding("utf-8").GetBytes(key);
                 byte[] IVArray = Encoding.GetEncoding("utf-8").GetBytes(IV);
