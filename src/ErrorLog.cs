@@ -7,6 +7,8 @@ namespace SafetokenEnrolmentAPI
 {
     class ErrorLog
     {
+        private static readonly object fileLock = new object();
+
         public ErrorLog(Exception ex)
         {
             #region Activity Log
@@ -19,24 +21,27 @@ namespace SafetokenEnrolmentAPI
             DateTime dt = DateTime.Now;
             string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
             sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
-            if (!File.Exists(sPathName))
+            lock (fileLock)
             {
-                using (StreamWriter sw = File.CreateText(sPathName))
+                if (!File.Exists(sPathName))
                 {
-                    sw.WriteLine(dt.ToString() + " : " + x);
-                    sw.WriteLine(" ");
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.CreateText(sPathName))
+                    {
+                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(" ");
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
-            }
-            else
-            {
-                using (StreamWriter sw = File.AppendText(sPathName))
+                else
                 {
-                    sw.WriteLine(dt.ToString() + " : " + x);
-                    sw.WriteLine(" ");
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.AppendText(sPathName))
+                    {
+                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(" ");
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
             }
             #endregion
@@ -55,24 +60,27 @@ namespace SafetokenEnrolmentAPI
             DateTime dt = DateTime.Now;
             string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
             sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
-            if (!File.Exists(sPathName))
+            lock (fileLock)
             {
-                using (StreamWriter sw = File.CreateText(sPathName))
+                if (!File.Exists(sPathName))
                 {
-                    sw.WriteLine(dt.ToString() + " : " + x);
-                    sw.WriteLine(" ");
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.CreateText(sPathName))
+                    {
+                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(" ");
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
-            }
-            else
-            {
-                using (StreamWriter sw = File.AppendText(sPathName))
+                else
                 {
-                    sw.WriteLine(dt.ToString() + " : " + x);
-                    sw.WriteLine(" ");
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.AppendText(sPathName))
+                    {
+                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(" ");
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
             }
             #endregion

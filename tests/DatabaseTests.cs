@@ -1,4 +1,7 @@
+using System;
+using System.Configuration;
 using System.Data.SqlClient;
+using System.IO;
 using System.Linq;
 using SafetokenEnrolmentAPI.SafeTokenProcess;
 using Xunit;
@@ -24,6 +27,8 @@ namespace SafetokenEnrolmentAPI.Tests
                 Assert.Equal(result, logged["Result"]);
                 Assert.Equal(result.StartsWith("90000") ? "Successful" : "Failed", logged["Status"]);
                 Assert.DoesNotContain(records, r => r["Record"].Contains(pan));
+                Assert.DoesNotContain(pan, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..",
+                    ConfigurationManager.AppSettings["ErrorLogPath"], DateTime.Now.ToString("yyyy_MM_dd") + ".txt")));
             }
         }
 
@@ -44,7 +49,10 @@ namespace SafetokenEnrolmentAPI.Tests
             Api.Enrol(Api.Entry());
             Api.Query("UPDATE [DisputeResolve].[dbo].[SafeTokenConfig] set Token = @Token where IsDeleted = 0", new SqlParameter("@Token", "never-issued"));
 
-            Assert.Equal("90000 - Record has been successfully sent", Api.Enrol(Api.Entry()));
+            SafetokenRawEntry entry = Api.Entry();
+            string pan = entry.cardPan.ToString();
+            Assert.Equal("90000 - Record has been successfully sent", Api.Enrol(entry));
+            Assert.Single(Api.Query("select * FROM [DisputeResolve].[dbo].[SafetokenRecords]"), r => r["Record"].Contains(pan.Substring(0, 6) + "000000" + pan.Substring(12)));
             var tokens = Api.Query(Tokens);
             Assert.Equal("1", tokens.Single(r => r["Token"] == "never-issued")["IsDeleted"]);
             Assert.NotEqual("never-issued", tokens.Single(r => r["IsDeleted"] == "0")["Token"]);

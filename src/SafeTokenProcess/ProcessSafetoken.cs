@@ -26,7 +26,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
 
         public string ProcessSafetokenRecords(SafetokenRawEntry rawEntry)
         {
-            string retString;
+            string retString = string.Empty;
 
             try
             {
@@ -72,20 +72,20 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                     msg = string.Format("{0} - Record has been successfully sent", msg);
                     retString = msg;
                     InsertProcessedRecords(rawEntry, retString, "Successful");
-                new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(safetokenBody)));
+                new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(rawEntry)));
             }
                 else if (msg == "10002")
                 {
                     msg = string.Format("{0} - Record failed with 09 - Customer Data Incorrect", msg);
                     retString = msg;
                     InsertProcessedRecords(rawEntry, retString, "Failed");
-                new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(safetokenBody)));
+                new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(rawEntry)));
             }
-                else
+                else if (msg != "06")
                 {
                     retString = string.Format("Record failed/returned response {0}", msg);
                     InsertProcessedRecords(rawEntry, retString, "Failed");
-                new ErrorLog(string.Format("Record: {0} failed/returned response {1}", JsonConvert.SerializeObject(safetokenBody), msg));
+                new ErrorLog(string.Format("Record: {0} failed/returned response {1}", JsonConvert.SerializeObject(rawEntry), msg));
             }
 
                 if (msg == "06")
@@ -102,20 +102,20 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                             msg = string.Format("{0} - Record has been successfully sent", msg);
                             retString = msg;
                             InsertProcessedRecords(rawEntry, retString, "Successful");
-                            new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(safetokenBody)));
+                            new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(rawEntry)));
                         }
                         else if (msg == "10002")
                         {
                             msg = string.Format("{0} - Record failed with 09 - Customer Data Incorrect", msg);
                             retString = msg;
                             InsertProcessedRecords(rawEntry, retString, "Failed");
-                            new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(safetokenBody)));
+                            new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(rawEntry)));
                         }
                         else
                         {
                             retString = string.Format("Record failed/returned response {0}", msg);
                             InsertProcessedRecords(rawEntry, retString, "Failed");
-                            new ErrorLog(string.Format("Record: {0} failed/returned response:{1}", JsonConvert.SerializeObject(safetokenBody), msg));
+                            new ErrorLog(string.Format("Record: {0} failed/returned response:{1}", JsonConvert.SerializeObject(rawEntry), msg));
                         }
                     }
                     else
@@ -159,7 +159,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             catch (Exception ex)
             {
                 new ErrorLog("Error encrypting pan: " + ex.ToString());
-                encryptedString = val;
+                throw;
             }
             return encryptedString;
         }
