@@ -36,7 +36,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                     address1 = rawEntry.address,
                     address2 = rawEntry.address,
                     bankId = 8,
-                cardPan = Convert.ToUInt64(rawEntry.cardPan),
+                    cardPan = Convert.ToUInt64(rawEntry.cardPan),
                     city = string.Empty,
                     country = "NG",
                     countryCode = "NG",
@@ -64,7 +64,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
 
                 string token = GetTokenConfig();
 
-            new ErrorLog(string.Format("Customer Record sent for upload: {0}", safetokenBody));
+                new ErrorLog(string.Format("Customer Record sent for upload: {0}", safetokenBody));
                 string msg = initiate.SendSafetoken(token, safetokenBody);
 
                 if (msg == "90000")
@@ -72,21 +72,21 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                     msg = string.Format("{0} - Record has been successfully sent", msg);
                     retString = msg;
                     InsertProcessedRecords(rawEntry, retString, "Successful");
-                new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(rawEntry)));
-            }
+                    new ErrorLog(string.Format("Record: {0} has been successfully sent", JsonConvert.SerializeObject(rawEntry)));
+                }
                 else if (msg == "10002")
                 {
                     msg = string.Format("{0} - Record failed with 09 - Customer Data Incorrect", msg);
                     retString = msg;
                     InsertProcessedRecords(rawEntry, retString, "Failed");
-                new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(rawEntry)));
-            }
+                    new ErrorLog(string.Format("Record: {0} failed with 09 - Customer Data Incorrect", JsonConvert.SerializeObject(rawEntry)));
+                }
                 else if (msg != "06")
                 {
                     retString = string.Format("Record failed/returned response {0}", msg);
                     InsertProcessedRecords(rawEntry, retString, "Failed");
-                new ErrorLog(string.Format("Record: {0} failed/returned response {1}", JsonConvert.SerializeObject(rawEntry), msg));
-            }
+                    new ErrorLog(string.Format("Record: {0} failed/returned response {1}", JsonConvert.SerializeObject(rawEntry), msg));
+                }
 
                 if (msg == "06")
                 {
@@ -128,9 +128,9 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            retString = "An error occurred during safetoken enrolment";
+                retString = "An error occurred during safetoken enrolment";
                 InsertProcessedRecords(rawEntry, retString, "Failed");
-            new ErrorLog(string.Format("Exception: {0} at method ProcessSafetokenRecords", ex));
+                new ErrorLog(string.Format("Exception: {0} at method ProcessSafetokenRecords", ex));
             }
 
             return retString;
@@ -188,8 +188,8 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            new ErrorLog(string.Format("Exception at method IBS_Decrypt: {0}", ex));
-            decryptedString = val;
+                new ErrorLog(string.Format("Exception at method IBS_Decrypt: {0}", ex));
+                decryptedString = val;
             }
             return decryptedString;
         }
@@ -255,7 +255,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            new ErrorLog(string.Format("Exception at method UpdateTokenConfig: {0}", ex));
+                new ErrorLog(string.Format("Exception at method UpdateTokenConfig: {0}", ex));
             }
         }
 
@@ -289,7 +289,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            new ErrorLog(string.Format("Exception at method InsertTokenConfig: {0}", ex));
+                new ErrorLog(string.Format("Exception at method InsertTokenConfig: {0}", ex));
             }
         }
 
@@ -330,7 +330,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            new ErrorLog(string.Format("Exception at method GetTokenConfig: {0}", ex));
+                new ErrorLog(string.Format("Exception at method GetTokenConfig: {0}", ex));
             }
 
             return data;
@@ -371,7 +371,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
             }
             catch (Exception ex)
             {
-            new ErrorLog(string.Format("Exception at method InsertTokenConfig: {0}", ex));
+                new ErrorLog(string.Format("Exception at method InsertTokenConfig: {0}", ex));
             }
         }
     }
