@@ -17,17 +17,15 @@ namespace SafetokenEnrolmentAPI
             {
                 Directory.CreateDirectory(sPathName);
             }
-            String x = ex.ToString();
             DateTime dt = DateTime.Now;
-            string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
-            sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
+            sPathName = sPathName + dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_" + dt.ToString("dd") + ".txt";
             lock (fileLock)
             {
                 if (!File.Exists(sPathName))
                 {
                     using (StreamWriter sw = File.CreateText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(dt.ToString() + " : " + ex);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();
@@ -37,7 +35,7 @@ namespace SafetokenEnrolmentAPI
                 {
                     using (StreamWriter sw = File.AppendText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(dt.ToString() + " : " + ex);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();
@@ -56,17 +54,15 @@ namespace SafetokenEnrolmentAPI
             {
                 Directory.CreateDirectory(sPathName);
             }
-            String x = ex;
             DateTime dt = DateTime.Now;
-            string mm = dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_";
-            sPathName = sPathName + mm + dt.ToString("dd") + ".txt";
+            sPathName = sPathName + dt.ToString("yyyy") + "_" + dt.ToString("MM") + "_" + dt.ToString("dd") + ".txt";
             lock (fileLock)
             {
                 if (!File.Exists(sPathName))
                 {
                     using (StreamWriter sw = File.CreateText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(dt.ToString() + " : " + ex);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();
@@ -76,7 +72,7 @@ namespace SafetokenEnrolmentAPI
                 {
                     using (StreamWriter sw = File.AppendText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + x);
+                        sw.WriteLine(dt.ToString() + " : " + ex);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();

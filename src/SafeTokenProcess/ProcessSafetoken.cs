@@ -227,8 +227,6 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
 
         public void UpdateTokenConfig(ConfigData input)
         {
-            int data = 0;
-
             try
             {
                 string sql = "UPDATE [DisputeResolve].[dbo].[SafeTokenConfig] set IsDeleted = @IsDeleted, DateUpdated = @DateUpdated where IsDeleted = 0";
@@ -247,7 +245,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                         comm.Parameters.AddWithValue("@IsDeleted", input.IsDeleted);
                         comm.Parameters.AddWithValue("@DateUpdated", input.DateUpdated.ToString("yyyy-MM-dd HH:mm:ss.fff"));
 
-                        data = comm.ExecuteNonQuery();
+                        comm.ExecuteNonQuery();
                         conn.Dispose();
                         conn.Close();
                     }
@@ -281,7 +279,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                         comm.Parameters.AddWithValue("@DateUpdated", input.DateUpdated.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                         comm.Parameters.AddWithValue("@IsDeleted", input.IsDeleted);
 
-                        int data = comm.ExecuteNonQuery();
+                        comm.ExecuteNonQuery();
                         conn.Dispose();
                         conn.Close();
                     }
@@ -314,8 +312,6 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                         }
 
                         var reader = comm.ExecuteReader();
-
-                        int numRows = reader.FieldCount;
 
                         while (reader.Read())
                         {
@@ -363,7 +359,7 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                         comm.Parameters.AddWithValue("@status", status);
                         comm.Parameters.AddWithValue("@dateProc", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
 
-                        int data = comm.ExecuteNonQuery();
+                        comm.ExecuteNonQuery();
                         conn.Dispose();
                         conn.Close();
                     }
