@@ -46,7 +46,7 @@ namespace SafetokenEnrolmentAPI
             Console.WriteLine(ex.ToString());
         }
 
-        public ErrorLog(string ex)
+        public ErrorLog(string message)
         {
             #region Activity Log
             string sPathName = ConfigurationManager.AppSettings["ErrorLogPath"];
@@ -62,7 +62,7 @@ namespace SafetokenEnrolmentAPI
                 {
                     using (StreamWriter sw = File.CreateText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + ex);
+                        sw.WriteLine(dt.ToString() + " : " + message);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();
@@ -72,7 +72,7 @@ namespace SafetokenEnrolmentAPI
                 {
                     using (StreamWriter sw = File.AppendText(sPathName))
                     {
-                        sw.WriteLine(dt.ToString() + " : " + ex);
+                        sw.WriteLine(dt.ToString() + " : " + message);
                         sw.WriteLine(" ");
                         sw.Close();
                         sw.Dispose();
@@ -80,7 +80,7 @@ namespace SafetokenEnrolmentAPI
                 }
             }
             #endregion
-            Console.WriteLine(ex);
+            Console.WriteLine(message);
         }
     }
 }

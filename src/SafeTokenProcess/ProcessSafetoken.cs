@@ -148,10 +148,10 @@ namespace SafetokenEnrolmentAPI.SafeTokenProcess
                 IV = BinaryToString(IV);
                 byte[] keyArray = Encoding.GetEncoding("utf-8").GetBytes(key);
                 byte[] IVArray = Encoding.GetEncoding("utf-8").GetBytes(IV);
-                TripleDESCryptoServiceProvider RMCrypto = new TripleDESCryptoServiceProvider();
+                TripleDESCryptoServiceProvider alg = new TripleDESCryptoServiceProvider();
                 byte[] toEncryptArray = Encoding.UTF8.GetBytes(val);
 
-                CryptoStream cs = new CryptoStream(ms, RMCrypto.CreateEncryptor(keyArray, IVArray), CryptoStreamMode.Write);
+                CryptoStream cs = new CryptoStream(ms, alg.CreateEncryptor(keyArray, IVArray), CryptoStreamMode.Write);
                 cs.Write(toEncryptArray, 0, toEncryptArray.Length);
                 cs.FlushFinalBlock();
                 encryptedString = Convert.ToBase64String(ms.ToArray());
